@@ -54,7 +54,7 @@ internal static class ReaderWatcher
         }
     }
 
-    static List<ReaderInfo> Snapshot()
+    internal static List<ReaderInfo> Snapshot()
     {
         if (ctx == IntPtr.Zero)
         {
