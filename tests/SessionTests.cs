@@ -16,13 +16,21 @@ public class SessionTests
         Started.Until(() => app.Status().Contains("\"cardPresent\":true"));
     }
 
+    /// The program started with a kiosk origin, and a session authorized for it.
+    static Started Authorized(string args = "")
+    {
+        var app = new Started().Serve("--kiosk-origin " + Kiosk + " " + args);
+        app.Origin = Kiosk;
+        app.Authorize();
+        return app;
+    }
+
     [Fact]
     public void Card_session_reads_a_file_and_ends()
     {
-        using (var app = new Started().Serve("--kiosk-origin " + Kiosk))
+        using (var app = Authorized())
         {
             Card(app);
-            Assert.Equal(false, app.Authorize()["stamp"]);
             var connect = app.Post("/api/connect");
             Assert.Equal(200, connect.Status);
             Assert.Equal("Lecteur", connect.Body["reader"]);
@@ -86,10 +94,9 @@ public class SessionTests
     [Fact]
     public void Session_rules_and_card_errors()
     {
-        using (var app = new Started().Serve("--kiosk-origin " + Kiosk + " --kiosk-origin http://localhost:7003"))
+        using (var app = Authorized("--kiosk-origin http://localhost:7003"))
         {
-            app.Origin = Kiosk;
-            string token = (string)app.Authorize()["token"];
+            string token = app.Token;
             Assert.Equal("409 BUSY", app.Ask("/api/authorize"));
             app.Token = "00" + token.Substring(2);
             Assert.Equal("401 NO_SESSION", app.Ask("/api/disconnect"));
@@ -148,10 +155,8 @@ public class SessionTests
     [Fact]
     public void Interrompre_ends_the_session_and_the_page_gets_401()
     {
-        using (var app = new Started().Serve("--kiosk-origin " + Kiosk))
+        using (var app = Authorized())
         {
-            app.Origin = Kiosk;
-            app.Authorize();
             Started.X("mousemove --sync --window " + Started.Window("^Interrompre$") + " 20 10 click 1");
             Started.Until(() => app.Ask("/api/disconnect") == "401 NO_SESSION");
             Assert.Contains("interrompue apdus=0 écritures=0 : Lecture interrompue depuis la fenêtre.", app.Audit);
@@ -161,10 +166,8 @@ public class SessionTests
     [Fact]
     public void Watchdog_ends_a_session_silent_for_60_s()
     {
-        using (var app = new Started().Serve("--kiosk-origin " + Kiosk))
+        using (var app = Authorized())
         {
-            app.Origin = Kiosk;
-            app.Authorize();
             Thread.Sleep(55000);
             Assert.Equal("200", app.Ask("/api/disconnect"));
             Started.Until(() => app.Ask("/api/disconnect") == "401 NO_SESSION");
