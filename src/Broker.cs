@@ -104,7 +104,7 @@ internal static class Broker
             if (Current != session) return;
             Current = null;
             if (session.Connected) { PcSc.Disconnect(); session.Connected = false; }
-            Ui.BeginInvoke((Action)(() => { if (session.Window != null) session.Window.Close(); }));
+            Ui.BeginInvoke((Action)(() => { if (session.Window != null && !session.Window.IsDisposed) session.Window.Close(); }));
         }
         Audit.Log("SESSION  fin app=" + session.App + (finished ? " terminée" : " interrompue")
             + " apdus=" + session.Apdus + " écritures=" + session.Stamps + " : " + message);
