@@ -78,11 +78,19 @@ static long read_file(const char *path, unsigned char *buf, long cap)
     return n;
 }
 
-static int has_card(const char *reader, const char *file)
+static int has_file(const char *reader, const char *file)
 {
     char path[4200];
     snprintf(path, sizeof path, "%s/%s", reader, file);
     return is_file(path);
+}
+
+/* The ATR of the card in a reader's folder (36 bytes at most); -1 when there is no card. */
+static long read_atr(const char *reader, unsigned char *atr)
+{
+    char path[4200];
+    snprintf(path, sizeof path, "%s/atr", reader);
+    return read_file(path, atr, 36);
 }
 
 static struct card *card_of(intptr_t handle)
@@ -142,15 +150,12 @@ int32_t SCardGetStatusChangeW(intptr_t ctx, int32_t timeout, reader_state *state
         narrow(name, states[i].reader);
         reader_path(path, name);
         int32_t ev = 0x10; /* SCARD_STATE_EMPTY */
-        states[i].atr_len = 0;
-        if (has_card(path, "atr"))
+        long n = read_atr(path, states[i].atr);
+        states[i].atr_len = n < 0 ? 0 : (int32_t)n;
+        if (n >= 0)
         {
-            char atr[4200];
-            snprintf(atr, sizeof atr, "%s/atr", path);
-            long n = read_file(atr, states[i].atr, sizeof states[i].atr);
-            states[i].atr_len = n < 0 ? 0 : (int32_t)n;
             ev = 0x20; /* SCARD_STATE_PRESENT */
-            if (has_card(path, "mute")) ev |= 0x200;
+            if (has_file(path, "mute")) ev |= 0x200;
             for (int c = 0; c < MAX_CARDS; c++)
                 if (cards[c].used && strcmp(cards[c].reader, path) == 0) ev |= 0x100; /* INUSE */
         }
@@ -170,8 +175,8 @@ int32_t SCardConnectW(intptr_t ctx, const wchar16 *reader, int32_t share, int32_
     narrow(name, reader);
     reader_path(path, name);
     if (!is_dir(path)) return E_UNKNOWN_READER;
-    if (!has_card(path, "atr")) return E_NO_SMARTCARD;
-    if (has_card(path, "mute")) return W_UNRESPONSIVE_CARD;
+    if (!has_file(path, "atr")) return E_NO_SMARTCARD;
+    if (has_file(path, "mute")) return W_UNRESPONSIVE_CARD;
     for (int c = 0; c < MAX_CARDS; c++)
         if (!cards[c].used)
         {
@@ -199,10 +204,8 @@ int32_t SCardGetAttrib(intptr_t handle, int32_t attr, unsigned char *buf, int32_
     struct card *c = card_of(handle);
     if (!c) return E_INVALID_HANDLE;
     if (attr != 0x90303) return E_UNSUPPORTED_FEATURE; /* SCARD_ATTR_ATR_STRING */
-    char path[4200];
     unsigned char atr[36];
-    snprintf(path, sizeof path, "%s/atr", c->reader);
-    long n = read_file(path, atr, sizeof atr);
+    long n = read_atr(c->reader, atr);
     if (n < 0) return W_REMOVED_CARD;
     if (*len < n) return E_INSUFFICIENT_BUFFER;
     memcpy(buf, atr, n);
@@ -265,7 +268,7 @@ int32_t SCardTransmit(intptr_t handle, const void *send_pci, const unsigned char
 {
     struct card *c = card_of(handle);
     if (!c) return E_INVALID_HANDLE;
-    if (!has_card(c->reader, "atr")) return W_REMOVED_CARD;
+    if (!has_file(c->reader, "atr")) return W_REMOVED_CARD;
     static unsigned char out[258];
     int32_t n = apdu(c, send, send_len, out);
     if (*recv_len < n) return E_INSUFFICIENT_BUFFER;
