@@ -48,10 +48,15 @@ public class StartupTests
             using (var app = new Started().Serve("--kiosk-origin http://localhost:7000"))
             {
                 string panel = Started.Window("^panel$");
+                // right-clicks the docked icon until its menu (an unnamed top-level window beside the root) shows
+                bool Shown() => Started.X("search --onlyvisible --maxdepth 1 --name \"^$\"").Split('\n').Length > 1;
                 void Menu(string keys)
                 {
-                    Started.X("mousemove --sync --window " + panel + " 28 12 click 3");
-                    System.Threading.Thread.Sleep(800);
+                    Started.Until(() =>
+                    {
+                        Started.X("mousemove --window " + panel + " 28 12 click 3");
+                        try { Started.Until(Shown, 5); return true; } catch (System.TimeoutException) { return false; }
+                    }, 45);
                     Started.X("key " + keys);
                 }
                 Menu("Down Down Return");
