@@ -141,8 +141,7 @@ public class SessionTests
             string Answer(string button)
             {
                 var asked = Task.Run(() => app.Ask("/api/authorize"));
-                Started.X("mousemove --sync --window " + Started.Window("^" + button + "$") + " 10 10 click 1");
-                Started.Until(() => Started.X("search --name \"^" + button + "$\"") == "");
+                Started.Press(button);
                 return asked.Result;
             }
             Assert.Equal("403 REFUSED", Answer("No"));
@@ -157,7 +156,7 @@ public class SessionTests
     {
         using (var app = Authorized())
         {
-            Started.X("mousemove --sync --window " + Started.Window("^Interrompre$") + " 20 10 click 1");
+            Started.Press("Interrompre");
             Started.Until(() => app.Ask("/api/disconnect") == "401 NO_SESSION");
             Assert.Contains("interrompue apdus=0 écritures=0 : Lecture interrompue depuis la fenêtre.", app.Audit);
         }

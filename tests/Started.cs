@@ -141,8 +141,20 @@ sealed class Started : IDisposable
     public static string Window(string name)
     {
         string id = "";
-        Until(() => (id = X("search --name \"" + name + "\"")).Length > 0);
+        Until(() => (id = X("search --onlyvisible --name \"" + name + "\"")).Length > 0);
         return id.Split('\n')[0];
+    }
+
+    /// Clicks the button of that name until its window goes.
+    public static void Press(string button)
+    {
+        string id = Window("^" + button + "$");
+        Until(() =>
+        {
+            if (X("search --name \"^" + button + "$\"") == "") return true;
+            X("mousemove --window " + id + " 10 10 click 1");
+            return false;
+        });
     }
 
     public static void Until(Func<bool> done, int seconds = 15)
