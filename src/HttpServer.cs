@@ -243,6 +243,11 @@ internal class HttpServer
                 case "POST /api/disconnect":
                     lock (Broker.Gate)
                     {
+                        if (Broker.Current != session)
+                        {
+                            status = 401;
+                            return Broker.Error("NO_SESSION", "Lecture interrompue.");
+                        }
                         PcSc.Disconnect();
                         session.Connected = false;
                     }

@@ -97,6 +97,10 @@ internal static class ReaderWatcher
     {
         var l = Latest;
         foreach (var r in l)
+            if (r.CardPresent && !r.Unresponsive && (r.Raw & STATE_EXCLUSIVE) == 0) return r;
+        // Without a usable card, a reader with a mute or exclusively held card comes next, so the
+        // connect route reports its real error.
+        foreach (var r in l)
             if (r.CardPresent) return r;
         // When no reader holds a card, the first reader is returned so the connect route can
         // report NO_CARD. An empty list gives null, which is reported as NO_READER.

@@ -117,9 +117,11 @@ public class SessionTests
             Assert.Equal(502, mute.Status);
             Assert.Equal("UNRESPONSIVE_CARD", mute.Body["error"]);
             Assert.Equal("80100066", mute.Body["pcsc"]);
-            File.Delete(Path.Combine(app.Readers, "Lecteur", "mute"));
-            Assert.Equal("200", app.Ask("/api/connect"));
-            File.Delete(Path.Combine(app.Readers, "Lecteur", "atr"));
+            // a later reader with a good card is picked before the mute one
+            app.Reader("Lecteur B", "3B00");
+            Started.Until(() => app.Status().Contains("\"name\":\"Lecteur B\",\"cardPresent\":true"));
+            Assert.Equal("Lecteur B", app.Post("/api/connect").Body["reader"]);
+            File.Delete(Path.Combine(app.Readers, "Lecteur B", "atr"));
             var removed = app.Post("/api/transmit", "{\"apdu\":\"00B00000\"}");
             Assert.Equal(409, removed.Status);
             Assert.Equal("80100069", removed.Body["pcsc"]);
