@@ -5,7 +5,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-enum Scene
+enum SlotState
 {
     NoReader = 0, Empty = 1, Present = 2, Unresponsive = 3, Busy = 4, Reading = 5
 }
