@@ -115,8 +115,8 @@ internal static class Program
         Broker.StartWatchdog();
         Audit.Log("DÉMARRAGE port=" + port
             + (kioskOrigins.Count > 0
-                ? " MODE KIOSQUE origines=" + string.Join(",", new List<string>(kioskOrigins).ToArray())
-                  + (stampOrigins.Count > 0 ? " ÉCRITURE-DATE=" + string.Join(",", new List<string>(stampOrigins).ToArray()) : "")
+                ? " MODE KIOSQUE origines=" + string.Join(",", kioskOrigins)
+                  + (stampOrigins.Count > 0 ? " ÉCRITURE-DATE=" + string.Join(",", stampOrigins) : "")
                 : "")
             + (Broker.CardWriteEnabled ? " ÉCRITURE-CARTE-ACTIVÉE" : ""));
         Application.Run(new TrayContext(port, server, kioskOrigins.Count > 0));
