@@ -48,7 +48,7 @@ internal class PcScException : Exception
 
 internal static class Native
 {
-    [DllImport("winscard.dll")] public static extern int SCardEstablishContext(int scope, IntPtr r1, IntPtr r2, out IntPtr ctx);
+    [DllImport("winscard.dll")] public static extern int SCardEstablishContext(int scope, IntPtr reserved1, IntPtr reserved2, out IntPtr ctx);
     [DllImport("winscard.dll")] public static extern int SCardReleaseContext(IntPtr ctx);
     [DllImport("winscard.dll", CharSet = CharSet.Unicode)]
     public static extern int SCardListReadersW(IntPtr ctx, string groups, char[] readers, ref int len);

@@ -85,9 +85,9 @@ internal static class PcSc
         // card handle is cleared, Transmit fails until the page reconnects.
         if (PcScException.IsContextLost(rc)) ResetContext();
         Check(rc, "SCardTransmit");
-        var outr = new byte[len];
-        Buffer.BlockCopy(recv, 0, outr, 0, len);
-        return outr;
+        var response = new byte[len];
+        Buffer.BlockCopy(recv, 0, response, 0, len);
+        return response;
     }
 
     public static void Disconnect()
