@@ -9,7 +9,7 @@ using System.Runtime.InteropServices;
 
 internal static class PcSc
 {
-    const int SCARD_SCOPE_USER = 0;
+    internal const int SCARD_SCOPE_USER = 0;
     const int SCARD_SHARE_SHARED = 2;
     const int SCARD_PROTOCOL_T0_T1 = 3;
     const int SCARD_LEAVE_CARD = 0;

@@ -60,7 +60,7 @@ internal static class ReaderWatcher
         {
             // ctx is set back to zero on failure so the next round retries instead of reusing a
             // bad handle.
-            int rc = Native.SCardEstablishContext(0, IntPtr.Zero, IntPtr.Zero, out ctx);
+            int rc = Native.SCardEstablishContext(PcSc.SCARD_SCOPE_USER, IntPtr.Zero, IntPtr.Zero, out ctx);
             if (rc != 0) { ctx = IntPtr.Zero; throw new PcScException(rc, "SCardEstablishContext"); }
         }
         string[] names = Native.ListReaders(ctx);
